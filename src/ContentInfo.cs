@@ -53,10 +53,10 @@ namespace AceContentUpdate
         {
             this.ToolsFolder = string.Empty;
             this.LoadFromXML(XMLPath);
-            // Keeps everything up to and including the last backslash, so
-            // "C:\\Pkg\\ContentInfo.xml" gives "C:\\Pkg\\"; all relative paths in the XML resolve
-            // against this folder.
-            ContentInfo.setSourcePath(XMLPath.Substring(0, XMLPath.LastIndexOf('\\') + 1));
+            // Keeps the folder that holds the XML file, up to its last separator of either kind, so
+            // "C:\\Pkg\\ContentInfo.xml" gives "C:\\Pkg\\" (setSourcePath ends it with a backslash);
+            // all relative paths in the XML resolve against this folder.
+            ContentInfo.setSourcePath(Path.GetDirectoryName(XMLPath));
             // When ToolsFolder is empty the merge tools directory stays unset, so the later
             // cdb.exe existence check fails and merging reports failure.
             if (this.ToolsFolder != string.Empty)

@@ -277,11 +277,10 @@ namespace AceContentUpdate
                         Directory.Delete(strTempPath, true);
                     Directory.CreateDirectory(strTempPath);
                     DirectoryCopy(ContentInfo.SourcePath + mfg.Path, strTempPath, true);
-                    // Trailing separator removed, presumably for quoting: a trailing backslash
-                    // before the closing quote would escape it in the -S argument. After the first
-                    // pass the path lacks the backslash, and later Delete and copy calls still
-                    // accept it.
-                    strTempPath = strTempPath.TrimEnd(new char[] { Path.DirectorySeparatorChar });
+                    // The appended backslash is removed for quoting: a trailing backslash before
+                    // the closing quote would escape it in the -S argument. After the first pass
+                    // the path lacks the backslash, and later Delete and copy calls still accept it.
+                    strTempPath = strTempPath.TrimEnd(new char[] { '\\' });
 
                     // The result of the user-data-cache merge is ignored; only roaming and shared
                     // merges stop the run.
@@ -363,8 +362,8 @@ namespace AceContentUpdate
         }
         private static int RunProgram(string Program, string Arguments = "", System.Diagnostics.ProcessWindowStyle pws = System.Diagnostics.ProcessWindowStyle.Normal)
         {
-            // Quotes the program path so installs under folders with spaces still start.
-            System.Diagnostics.ProcessStartInfo psi = new System.Diagnostics.ProcessStartInfo("\"" + Program + "\"");
+            // The program path goes unquoted: shell execute takes paths with spaces as they are.
+            System.Diagnostics.ProcessStartInfo psi = new System.Diagnostics.ProcessStartInfo(Program);
             System.Diagnostics.Process p = new System.Diagnostics.Process();
 
             psi.WindowStyle = pws;
