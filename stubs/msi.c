@@ -129,8 +129,9 @@ unsigned MsiCloseHandle(uintptr_t hAny)
 
 unsigned MsiGetProductPropertyW(uintptr_t hProduct, const uint16_t *szProperty, uint16_t *value, int *length)
 {
-    if (!opened(hProduct)) return ERROR_INVALID_HANDLE;
-    return answer(opened(hProduct), szProperty, value, length);
+    char *product = opened(hProduct);
+    if (!product) return ERROR_INVALID_HANDLE;
+    return answer(product, szProperty, value, length);
 }
 
 unsigned MsiGetProductInfoW(const uint16_t *szProduct, const uint16_t *szProperty, uint16_t *value, int *length)

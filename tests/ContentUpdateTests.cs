@@ -42,9 +42,9 @@ namespace AceContentUpdate.Tests
             machine = NewFolder();
             foreach (string folder in new[] { "Program", "Roaming", "Shared", "Symbols", "SharedSymbols" })
                 Directory.CreateDirectory(machine + "/" + folder);
-            File.WriteAllText(machine + "/products.ini", "[{28B89EEF-A107-0409-2" + (Environment.Is64BitOperatingSystem ? "1" : "0") +
-                "02-CF3F3A09B77D}]\nInstallLocation=$M/Program/\nAESYMLIBFOLDER=$M/Symbols\nROAMINGUSERMYDOCSACADEFOLDER=$M/Roaming/\nLANG2LONG=en-US\n"
-                .Replace("$M", machine) + properties.Replace("$M", machine));
+            File.WriteAllText(machine + "/products.ini", ("[{28B89EEF-A107-0409-2" + (Environment.Is64BitOperatingSystem ? "1" : "0") +
+                "02-CF3F3A09B77D}]\nInstallLocation=$M/Program/\nAESYMLIBFOLDER=$M/Symbols\nROAMINGUSERMYDOCSACADEFOLDER=$M/Roaming/\nLANG2LONG=en-US\n" +
+                properties).Replace("$M", machine));
             Environment.SetEnvironmentVariable("MSI_PRODUCTS", machine + "/products.ini");
             return new ProductInfoAce(new ContentInfo(Package + "/ContentInfo.xml").Products["Acade"]);
         }
