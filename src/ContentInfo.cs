@@ -73,8 +73,15 @@ namespace AceContentUpdate
         {
             XmlSerializer s = new XmlSerializer(this.GetType());
             StreamReader sr = new StreamReader(XMLPath);
-            ContentInfo ci = (ContentInfo)s.Deserialize(sr);
-            sr.Close();
+            ContentInfo ci;
+            try
+            {
+                ci = (ContentInfo)s.Deserialize(sr);
+            }
+            finally
+            {
+                sr.Close();
+            }
 
             this.ToolsFolder = ci.ToolsFolder;
             this.Products = ci.Products;
@@ -86,9 +93,9 @@ namespace AceContentUpdate
 
         public void saveToXml(string xmlPath)
         {
-            // Clears the read-only flag first so that opening the file for overwrite does not
-            // throw; GetAttributes throws if the file does not exist.
-            if ((File.GetAttributes(xmlPath) & FileAttributes.ReadOnly) == FileAttributes.ReadOnly)
+            // Clears the read-only flag of an existing file first so that opening it for
+            // overwrite does not throw.
+            if (File.Exists(xmlPath) && (File.GetAttributes(xmlPath) & FileAttributes.ReadOnly) == FileAttributes.ReadOnly)
                 File.SetAttributes(xmlPath, File.GetAttributes(xmlPath) & ~FileAttributes.ReadOnly);
             StreamWriter srw = new StreamWriter(xmlPath, false);
             srw.Write(this.GetXML());

@@ -283,11 +283,11 @@ namespace AceContentUpdate
                     strTempPath = strTempPath.TrimEnd(new char[] { '\\' });
 
                     // The result of the user-data-cache merge is ignored; only roaming and shared
-                    // merges stop the run.
+                    // merges stop the run. Without a roaming folder the roaming merge is skipped.
                     this.MergeManufacturer(PathExeCDB, lang.userDataCacheAeDataDir, strTempPath,
                                                 mfg.Catalog, mfg.Footprint, mfg.Plc,
                                                 lang.localeDir, mfg.Name);
-                    if (!MergeManufacturer(PathExeCDB, lang.roamingAeDataDir, strTempPath,
+                    if (lang.roamingAeDataDir != null && !MergeManufacturer(PathExeCDB, lang.roamingAeDataDir, strTempPath,
                                                 mfg.Catalog, mfg.Footprint, mfg.Plc,
                                                 lang.localeDir, mfg.Name))
                         return false;
@@ -364,17 +364,18 @@ namespace AceContentUpdate
         {
             // The program path goes unquoted: shell execute takes paths with spaces as they are.
             System.Diagnostics.ProcessStartInfo psi = new System.Diagnostics.ProcessStartInfo(Program);
-            System.Diagnostics.Process p = new System.Diagnostics.Process();
+            using (System.Diagnostics.Process p = new System.Diagnostics.Process())
+            {
+                psi.WindowStyle = pws;
+                psi.Arguments = Arguments;
+                p.StartInfo = psi;
+                p.Start();
+                // Blocks until the merge exits, so merges never overlap on the same database; a
+                // nonzero exit code means failure.
+                p.WaitForExit();
 
-            psi.WindowStyle = pws;
-            psi.Arguments = Arguments;
-            p.StartInfo = psi;
-            p.Start();
-            // Blocks until the merge exits, so merges never overlap on the same database; a
-            // nonzero exit code means failure.
-            p.WaitForExit();
-
-            return p.ExitCode;
+                return p.ExitCode;
+            }
         }
 
         public void CopyLibraries(Symbols symbs)

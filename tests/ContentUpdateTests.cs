@@ -73,7 +73,7 @@ namespace AceContentUpdate.Tests
         {
             ContentInfo info = new ContentInfo(Package + "/ContentInfo.xml");
             string file = NewFolder() + "/ContentInfo.xml";
-            File.WriteAllText(file, "");
+            info.saveToXml(file);
             File.SetAttributes(file, FileAttributes.ReadOnly);
             info.saveToXml(file);
 
@@ -123,7 +123,7 @@ namespace AceContentUpdate.Tests
         }
 
         [Fact]
-        public void RerunKeepsTheFirstBackupAndAMissingToolOrDatabaseFails()
+        public void RerunKeepsTheFirstBackupMergesWithoutRoamingFolderAndAMissingToolOrDatabaseFails()
         {
             string m = StartedMachine.Start();
             Environment.SetEnvironmentVariable("MSI_PRODUCTS", m + "/products.ini");
@@ -134,6 +134,11 @@ namespace AceContentUpdate.Tests
             string plc = m + "/Roaming/AeData/en-US/Plc/ace_plc.mdb";
             Assert.Equal(4, File.ReadAllLines(plc).Length);
             Assert.Equal("", File.ReadAllText(plc + ".bak"));
+
+            File.WriteAllText(m + "/products.ini", File.ReadAllText(m + "/products.ini").Replace("ROAMINGUSERMYDOCSACADEFOLDER", "UNUSED"));
+            Assert.True(new ProductInfoAce(acade).MergeMDBs(acade.Manufacturers));
+            Assert.Equal(6, File.ReadAllLines(m + "/Shared/AeData/en-US/Plc/ace_plc.mdb").Length);
+            Assert.Equal(4, File.ReadAllLines(plc).Length);
 
             File.Delete(plc);
             Assert.False(ace.MergeMDBs(acade.Manufacturers));
