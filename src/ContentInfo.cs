@@ -85,10 +85,6 @@ namespace AceContentUpdate
 
             this.ToolsFolder = ci.ToolsFolder;
             this.Products = ci.Products;
-
-            ci = null;
-            sr = null;
-
         }
 
         public void saveToXml(string xmlPath)

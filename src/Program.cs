@@ -78,8 +78,7 @@ namespace AceContentUpdate
             CloseMsiHandle();
             currentProductCode = productCode;
             MsiSetInternalUI(2, IntPtr.Zero);
-            uint res;
-            if ((res = MsiOpenProductW(productCode, out hMsi)) == 0)
+            if (MsiOpenProductW(productCode, out hMsi) == 0)
             {
                 return true;
             }
