@@ -414,7 +414,7 @@ namespace AceContentUpdate
         public ProductInfoInvAddIn(Product pr) : base()
         {
             _inventor3dPartsFolder = string.Empty;
-            string PublicDir = Environment.GetEnvironmentVariable("PUBLIC"); ;
+            string PublicDir = Environment.GetEnvironmentVariable("PUBLIC");
             // Fixed public documents location of the library for this release; the folder is used
             // only if it already exists.
             string strInv3dPartsDir = PublicDir + @"\Documents\Autodesk\Inventor Electrical Library " + ProductInfo.ReleaseYear;
